@@ -24,8 +24,6 @@ namespace F5521NDISSS
 
         private static void SetRegistryEntries(bool doSet)
         {
-            var osInfo = Environment.OSVersion;
-
             List<string> idList = new List<string>();
             // Only this class GUID is searched, compared against upper-cased subkey names so
             // lower-case names still match.
