@@ -102,7 +102,7 @@ namespace F5521NDISSS
                             {
                                 subSubKey.Close();
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
 
                             }
@@ -111,7 +111,7 @@ namespace F5521NDISSS
                         {
                             subKey.Close();
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
 
                         }
@@ -121,7 +121,7 @@ namespace F5521NDISSS
                 {
                     rkey.Close();
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
